@@ -239,8 +239,8 @@ namespace TaldaFen
         private System.Collections.ArrayList mArrayList = new ArrayList(10);
         private string m_sPortName = "";
         /// <summary>
-        /// Registered parameters keyed by their enum value, each holding the number, the owner id
-        /// and the address it is polled with.
+        /// Registered parameters keyed by their parameter number, each holding the number, the owner
+        /// id and the address it is polled with.
         /// </summary>
         private System.Collections.Hashtable m_gHash = new Hashtable(5);
         /// <summary>
@@ -496,9 +496,9 @@ namespace TaldaFen
         /// </summary>
         public void RegisterParameterUpdate(TMU71.CYMENEXExtendedParam nParameter, int owner)
         {
-            if (m_gHash != null && !m_gHash.ContainsKey(nParameter))
+            if (m_gHash != null && !m_gHash.ContainsKey((int)nParameter))
             {
-                m_gHash.Add(nParameter, new Parameter((int)nParameter, owner, "999"));
+                m_gHash.Add((int)nParameter, new Parameter((int)nParameter, owner, "999"));
             }
         }
 
@@ -508,9 +508,9 @@ namespace TaldaFen
         /// </summary>
         public void RegisterParameterUpdate(TMU71.TurboParameters nParameter, int owner)
         {
-            if (m_gHash != null && !m_gHash.ContainsKey(nParameter))
+            if (m_gHash != null && !m_gHash.ContainsKey((int)nParameter))
             {
-                m_gHash.Add(nParameter, new Parameter((int)nParameter, owner, m_sAddress));
+                m_gHash.Add((int)nParameter, new Parameter((int)nParameter, owner, m_sAddress));
             }
         }
 
@@ -520,9 +520,9 @@ namespace TaldaFen
         /// </summary>
         public void RegisterParameterUpdate(TMU71.TurboStatusRequests nParameter, int owner)
         {
-            if (m_gHash != null && !m_gHash.ContainsKey(nParameter))
+            if (m_gHash != null && !m_gHash.ContainsKey((int)nParameter))
             {
-                m_gHash.Add(nParameter, new Parameter((int)nParameter, owner, m_sAddress));
+                m_gHash.Add((int)nParameter, new Parameter((int)nParameter, owner, m_sAddress));
             }
         }
 
@@ -532,9 +532,9 @@ namespace TaldaFen
         /// </summary>
         public void RegisterParameterUpdate(TMU71.TurboCommands nParameter, int owner)
         {
-            if (m_gHash != null && !m_gHash.ContainsKey(nParameter))
+            if (m_gHash != null && !m_gHash.ContainsKey((int)nParameter))
             {
-                m_gHash.Add(nParameter, new Parameter((int)nParameter, owner, m_sAddress));
+                m_gHash.Add((int)nParameter, new Parameter((int)nParameter, owner, m_sAddress));
             }
         }
 

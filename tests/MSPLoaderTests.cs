@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Windows.Forms;
 using MSPLoader;
 using Stubs;
 using Xunit;
@@ -62,6 +63,190 @@ namespace Tests
             Assert.Equal(0x1000, aSections[1].m_nAddress);
             Assert.Equal(new byte[] { 0xA5, 0x01 }, aSections[1].m_gData);
             Assert.Null(new CMSP430().GenerateSections(strFile));
+        }
+
+        [Fact]
+        public void ConnectAndCloseOpenAndShutTheLine()
+        {
+            using (SerialLine line = new SerialLine())
+            {
+                CMSP430 loader = new CMSP430();
+                Assert.False(loader.IsSerialOpen);
+                Assert.True(loader.Connect(line.Host));
+                Assert.True(loader.IsSerialOpen);
+                loader.Close();
+                Assert.False(loader.IsSerialOpen);
+                loader.Dispose();
+            }
+        }
+
+        [Fact]
+        public void EnableBootloaderUnlocksANewBootloaderWithoutThePatch()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                Assert.Equal("1.61", bench.Loader.EnableBootloader());
+                Assert.Equal(0xFF, bench.Board.m_gMemory[0x220]);
+            }
+        }
+
+        [Fact]
+        public void EnableBootloaderLoadsThePatchIntoAnOldBootloader()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0110))
+            {
+                Assert.Equal("1.10", bench.Loader.EnableBootloader());
+                Assert.Equal(new byte[] { 0x31, 0x40, 0x1a, 0x02 }, Slice(bench.Board.m_gMemory, 0x220, 4));
+                Assert.Equal(0x41, bench.Board.m_gMemory[0x220 + 193]);
+            }
+        }
+
+        [Fact]
+        public void EnableBootloaderTriesEachCodeOfTheCodesFile()
+        {
+            string strCodes = Path.GetDirectoryName(Application.ExecutablePath) + "/MSP430Codes.xml";
+            string strShipped = File.ReadAllText(strCodes);
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                string strCode = "";
+                for (int i = 0; i < 32; i++)
+                {
+                    bench.Board.m_gMemory[0xFFE0 + i] = (byte)i;
+                    strCode += (i == 0 ? "" : ",") + i.ToString("x2");
+                }
+                Assert.Equal("", bench.Loader.EnableBootloader());
+                try
+                {
+                    File.WriteAllText(strCodes, strShipped.Replace("</AccessCodes>", "<Code>" + strCode + "</Code></AccessCodes>"));
+                    Assert.Equal("1.61", bench.Loader.EnableBootloader());
+                }
+                finally
+                {
+                    File.WriteAllText(strCodes, strShipped);
+                }
+            }
+        }
+
+        [Fact]
+        public void VersionAndChipTypeAreReadFromTheBootloader()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                bench.Loader.TxPassword();
+                Assert.Equal("1.61", bench.Loader.GetBootloaderVersion());
+                Assert.Equal("F149", bench.Loader.GetChipType());
+            }
+        }
+
+        [Fact]
+        public void EachEraseClearsItsOwnPartOfMemory()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                byte[] gMemory = bench.Board.m_gMemory;
+                bench.Loader.EnableBootloader();
+                gMemory[0x1000] = 1;
+                gMemory[0x1080] = 2;
+                gMemory[0x1100] = 3;
+                bench.Loader.EraseInfoMemory();
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 3 }, new byte[] { gMemory[0x1000], gMemory[0x1080], gMemory[0x1100] });
+
+                gMemory[0x1000] = 1;
+                gMemory[0xFFFE] = 4;
+                bench.Loader.EraseMainMemory();
+                Assert.Equal(new byte[] { 1, 0xFF, 0xFF }, new byte[] { gMemory[0x1000], gMemory[0x1100], gMemory[0xFFFE] });
+
+                gMemory[0x220] = 5;
+                bench.Loader.MassErase();
+                Assert.Equal(new byte[] { 0xFF, 0xFF }, new byte[] { gMemory[0x1000], gMemory[0x220] });
+            }
+        }
+
+        [Fact]
+        public void ProgramFlashWritesEverySectionOfTheDownloadFile()
+        {
+            // 450 bytes at 0x4000 go in three chunks.
+            byte[] gFirmware = new byte[450];
+            StringBuilder sText = new StringBuilder("@4000");
+            for (int i = 0; i < gFirmware.Length; i++)
+            {
+                gFirmware[i] = (byte)(i * 7);
+                sText.Append((i % 16 == 0 ? "\n" : " ") + gFirmware[i].ToString("X2"));
+            }
+            sText.Append("\n@1000\nA5 00 01 02\nq\n");
+            string strFile = WriteDownloadFile(sText.ToString());
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                bench.Loader.EnableBootloader();
+                CSection[] aSections = bench.Loader.GenerateSections(strFile);
+                for (int i = 0; i < aSections.Length; i++)
+                {
+                    bench.Loader.ProgramFlash(aSections[i]);
+                }
+                Assert.Equal(gFirmware, Slice(bench.Board.m_gMemory, 0x4000, 450));
+                Assert.Equal(0xFF, bench.Board.m_gMemory[0x4000 + 450]);
+                Assert.Equal(new byte[] { 0xA5, 0, 1, 2 }, Slice(bench.Board.m_gMemory, 0x1000, 4));
+            }
+            File.Delete(strFile);
+        }
+
+        [Fact]
+        public void VerifyBlkReportsAMismatchOrAByteNotErased()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                bench.Loader.EnableBootloader();
+                Array.Copy(new byte[] { 1, 2, 3, 4 }, 0, bench.Board.m_gMemory, 0x4000, 4);
+                byte[] gRead = null;
+                Assert.Equal(0, bench.Loader.verifyBlk(0x4000, 4, 2, new byte[] { 1, 2, 3, 4 }, ref gRead));
+                Assert.Equal(98, bench.Loader.verifyBlk(0x4000, 4, 2, new byte[] { 1, 2, 3, 5 }, ref gRead));
+                Assert.Equal(97, bench.Loader.verifyBlk(0x4000, 4, 4, null, ref gRead));
+                Assert.Equal(0, bench.Loader.verifyBlk(0x5000, 4, 4, null, ref gRead));
+            }
+        }
+
+        [Fact]
+        public void ConfigurationBlockIsReadAndRewrittenInTheMarkedHalf()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                byte[] gMemory = bench.Board.m_gMemory;
+                bench.Loader.EnableBootloader();
+                Assert.Equal("V0.0", bench.Loader.GetEmbeddedVersion());
+
+                gMemory[0x1000] = 0x42;
+                gMemory[0x1080] = 0xA5;
+                gMemory[0x1081] = 0x11;
+                gMemory[0x1095] = 2;
+                gMemory[0x1096] = 3;
+                Assert.Equal("V2.3", bench.Loader.GetEmbeddedVersion());
+                Assert.Equal(Slice(gMemory, 0x1000, 256), bench.Loader.ReadInfoMemoryAsByte());
+
+                DataStore ds = bench.Loader.ReadInfoMemory();
+                Assert.Equal(new byte[] { 0x11, 2, 3 }, new byte[] { ds.m_gSettings[0], ds.m_nMajor, ds.m_nMinor });
+                ds.m_nMajor = 4;
+                ds.m_nMinor = 5;
+                bench.Loader.SaveInfoMemory(ds);
+                Assert.Equal("V4.5", bench.Loader.GetEmbeddedVersion());
+                Assert.Equal(new byte[] { 0x42, 0xA5, 0x11 }, new byte[] { gMemory[0x1000], gMemory[0x1080], gMemory[0x1081] });
+            }
+        }
+
+        [Fact]
+        public void ResetBoardRunsOnTheOpenLine()
+        {
+            using (BootloaderBench bench = new BootloaderBench(0x0161))
+            {
+                bench.Loader.ResetBoard();
+                Assert.True(bench.Loader.IsSerialOpen);
+            }
+        }
+
+        private static byte[] Slice(byte[] gData, int nStart, int nLength)
+        {
+            byte[] gSlice = new byte[nLength];
+            Array.Copy(gData, nStart, gSlice, 0, nLength);
+            return gSlice;
         }
     }
 }

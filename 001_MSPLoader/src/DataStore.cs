@@ -33,6 +33,8 @@ namespace MSPLoader
             IntPtr pBuffer = Marshal.AllocHGlobal(nSize);
             try
             {
+                // Zeroes the buffer first, so a DataStore with no m_gSettings array gives zeros there.
+                Marshal.Copy(abData, 0, pBuffer, nSize);
                 Marshal.StructureToPtr(ds, pBuffer, false);
                 Marshal.Copy(pBuffer, abData, 0, nSize);
             }

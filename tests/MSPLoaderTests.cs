@@ -87,6 +87,8 @@ namespace Tests
             {
                 Assert.Equal("1.61", bench.Loader.EnableBootloader());
                 Assert.Equal(0xFF, bench.Board.m_gMemory[0x220]);
+                bench.Loader.ReadInfoMemoryAsByte();
+                Assert.Equal(-1, bench.Board.m_nProgramCounter);
             }
         }
 
@@ -98,6 +100,9 @@ namespace Tests
                 Assert.Equal("1.10", bench.Loader.EnableBootloader());
                 Assert.Equal(new byte[] { 0x31, 0x40, 0x1a, 0x02 }, Slice(bench.Board.m_gMemory, 0x220, 4));
                 Assert.Equal(0x41, bench.Board.m_gMemory[0x220 + 193]);
+                bench.Board.m_nProgramCounter = -1;
+                bench.Loader.ReadInfoMemoryAsByte();
+                Assert.Equal(0x220, bench.Board.m_nProgramCounter);
             }
         }
 

@@ -22,6 +22,10 @@ namespace Stubs
         /// The device's whole address space, read and written by the frames.
         /// </summary>
         public byte[] m_gMemory = new byte[0x10000];
+        /// <summary>
+        /// The address of the last load PC command; -1 until one comes.
+        /// </summary>
+        public int m_nProgramCounter = -1;
         private bool m_bUnlocked = false;
         private SerialPort sp;
         private Thread m_nThread;
@@ -184,6 +188,7 @@ namespace Stubs
                     Fill(0x1000, 0x10000);
                     return new byte[] { DATA_ACK };
                 case 0x1A:
+                    m_nProgramCounter = nAddr;
                     return new byte[] { DATA_ACK };
                 default:
                     return new byte[] { CMD_FAILED };

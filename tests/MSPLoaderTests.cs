@@ -178,7 +178,8 @@ namespace Tests
                 gFirmware[i] = (byte)(i * 7);
                 sText.Append((i % 16 == 0 ? "\n" : " ") + gFirmware[i].ToString("X2"));
             }
-            sText.Append("\n@1000\nA5 00 01 02\nq\n");
+            // A section of odd length at an odd address is word-aligned with 0xFF around it.
+            sText.Append("\n@1000\nA5 00 01 02\n@4201\nC1 C2 C3\nq\n");
             string strFile = WriteDownloadFile(sText.ToString());
             using (BootloaderBench bench = new BootloaderBench(0x0161))
             {
@@ -191,6 +192,7 @@ namespace Tests
                 Assert.Equal(gFirmware, Slice(bench.Board.m_gMemory, 0x4000, 450));
                 Assert.Equal(0xFF, bench.Board.m_gMemory[0x4000 + 450]);
                 Assert.Equal(new byte[] { 0xA5, 0, 1, 2 }, Slice(bench.Board.m_gMemory, 0x1000, 4));
+                Assert.Equal(new byte[] { 0xFF, 0xC1, 0xC2, 0xC3, 0xFF }, Slice(bench.Board.m_gMemory, 0x4200, 5));
             }
             File.Delete(strFile);
         }

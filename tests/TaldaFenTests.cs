@@ -96,7 +96,7 @@ namespace Tests
             using (PumpBench bench = new PumpBench("010=111111", "004=111111", "028=001", "030=000002",
                 "035=000003", "036=000001", "304=111111", "309=000820", "310=000250", "311=000123",
                 "313=004800", "315=000090", "316=000095", "303=000007", "700=000030", "701=000080",
-                "717=005000", "720=000060", "721=000600", "797=001", "900=000025", "901=000030", "902=001500"))
+                "717=005000", "720=000060", "721=000600", "797=000001", "900=000025", "901=000030", "902=001500"))
             {
                 Hashtable expected = new Hashtable();
                 expected["PumpStat"] = true; expected["Standby"] = false; expected["RUTime_ctr"] = true;
@@ -155,6 +155,7 @@ namespace Tests
                 {
                     Assert.Equal(expected[strName], seen[strName]);
                 }
+                Assert.Equal("001", c.Address);
             }
         }
 
@@ -187,7 +188,7 @@ namespace Tests
             control.RegisterParameterUpdate(TMU71.TurboCommands.PumpStat, 2);
             control.UnregisterParameter(2);
             control.RegisterParameterUpdate(TMU71.TurboStatusRequests.ActRotSpd, 3);
-            control.UnregisterParameter(2);
+            Assert.Null(Record.Exception(() => control.UnregisterParameter(2)));
         }
 
         [Fact]
@@ -278,7 +279,7 @@ namespace Tests
                 c.SetVentTime(600);
                 c.SetUnitAddress(5);
                 Hashtable values = bench.Pump.m_gValues;
-                Assert.Equal(new object[] { "000030", "000080", "080", "000060", "000600", "000005" },
+                Assert.Equal(new object[] { "000030", "000080", "008000", "000060", "000600", "000005" },
                     new object[] { values["700"], values["701"], values["717"], values["720"], values["721"], values["797"] });
 
                 // The control keeps its own address until it is told the new one.

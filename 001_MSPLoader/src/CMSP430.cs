@@ -222,17 +222,21 @@ namespace MSPLoader
             Console.WriteLine("Cmd is " + cmd);
             byte[] data = new byte[MAX_FRAME_SIZE];
             int maxRx = 4; // max number of byte expect to be recvd.
+            int nCount = len; // the caller's bytes
+            int nStart = 4; // where they start in data
 
             // Writes are word-aligned: address 0x221 with length 3 becomes 0x220 with length 4,
-            // and 0x220 with length 3 becomes length 4.
+            // and 0x220 with length 3 becomes length 4. Each added byte is 0xFF, which leaves
+            // flash unchanged, so the caller's bytes still land at their own addresses.
             if (cmd == BSL_RXBLK)
             {
                 if (addr % 2 != 0)
                 {
                     addr--;
                     len++;
+                    data[nStart++] = 0xFF;
                 }
-                if (len % 2 != 0) len++;
+                if (len % 2 != 0) data[4 + len++] = 0xFF;
             }
             // maxRx is really the body length passed to comTxRx: the 4 header bytes plus the
             // payload for commands that carry one, e.g. 32 + 4 = 36 for a password. Other commands
@@ -247,10 +251,10 @@ namespace MSPLoader
             data[2] = Convert.ToByte(len & 0xFF);
             data[3] = Convert.ToByte(len >> 8 & 0xFF);
 
-            // Copies len bytes after any alignment, so blkout must hold at least that many.
+            // Copies the caller's len bytes, so blkout must hold at least that many.
             if (blkout != null)
             {
-                Array.Copy(blkout, 0, data, 4, len);
+                Array.Copy(blkout, 0, data, nStart, nCount);
             }
             // The frame is sent even when the sync gets no ack after five tries.
             SendHandShake();

@@ -921,11 +921,11 @@ namespace TaldaFen
                         this.Invoke(OnTurboVentTime_Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
-					// Raises the event, then stores the reply text unchanged as the new unit
-					// address, which every later frame and reply check uses.
+					// Raises the event, then stores the reply as the new three-digit unit address,
+					// which every later frame and reply check uses: "000001" becomes "001".
 					case (int)TurboParameters.Address:
 						this.Invoke(OnTurboAddress_Change, new object [] { System.Convert.ToInt32(strValue) });
-                        m_sAddress = strValue;
+                        m_sAddress = PadString(System.Convert.ToString(System.Convert.ToInt32(strValue)), 3);
 						break;
 
                     // Any other number, such as ErrorCode, goes to OnTurboParamChanged as raw
@@ -1115,7 +1115,7 @@ namespace TaldaFen
         }
 
         /// <summary>
-        /// Sent with size 3, so 80 becomes "080" with length field "03"; when polled,
+        /// Sent in hundredths of a percent as six digits, so 80 becomes "008000"; when polled,
         /// ProcessResponse divides the reply by 100.
         /// </summary>
         public void SetStandbyRotationPoint(int swPoint)
@@ -1123,7 +1123,7 @@ namespace TaldaFen
             if (swPoint >= 20 && swPoint <= 100)
             {
                 SetParameter(GetParameterString(TurboParameters.Stbyrotset),
-                    PadString(System.Convert.ToString(swPoint), 3), 3);
+                    PadString(System.Convert.ToString(swPoint * 100), 6), 6);
             }
             else
             {

@@ -690,6 +690,8 @@ namespace MSPLoader
                 // Everything after the header is read as text to the end of the stream.
                 char[] data = br.ReadChars((int)(nSizeOfData - br.BaseStream.Position));
                 string strData = new string(data);
+                // Closing the reader closes the file, so it is not left open and locked.
+                br.Close();
 
                 if (strCode.CompareTo("DOWNLOAD") == 0)
                 {
@@ -864,8 +866,16 @@ namespace MSPLoader
             {
                 ret = preparePatch();
                 if (ret != ERR_NONE) return ret;
+                // Starts from null, so a read that gets no data frame leaves no earlier bytes.
+                blkin = null;
                 ret = bslTxRx(BSL_TXBLK, addr, len, null, ref blkin);
                 if (ret != ERR_NONE)return ret;
+                // A missing reply, or one shorter than len, fails the check.
+                if (blkin == null || blkin.Length < len)
+                {
+                    Console.Out.WriteLine("No read-back at " + addr);
+                    return ((action & ACTION_VERIFY) != 0) ? ERR_VERIFY_FAILED : ERR_ERASE_CHECK_FAILED;
+                }
                 for (i = 0; i < len; i++)
                 {
                     // When both bits are set, only the verify comparison runs.
@@ -980,11 +990,17 @@ namespace MSPLoader
 
         /// <summary>
         /// Serializes ds into the marked half, just after its marker (offsets 1 or 129). The other
-        /// half and the marker are kept as read, and the whole block is rewritten.
+        /// half and the marker are kept as read, and the whole block is rewritten. When the block
+        /// cannot be read, the error is logged and nothing is erased or written.
         /// </summary>
         public void SaveInfoMemory(DataStore ds)
         {
             byte[] data = this.ReadInfoMemoryAsByte();
+            if (data == null)
+            {
+                Console.Out.WriteLine("Error reading information memory");
+                return;
+            }
             DataStore old = ReadInfoMemory();
             byte[] memory = DataStore.RawSerialize(ds);
             if (data[0] == 0xA5)
@@ -1042,7 +1058,7 @@ namespace MSPLoader
         /// <summary>
         /// Loads the codes from MSP430Codes.xml next to the executable, one "Code" element each,
         /// written as comma-separated hex bytes: "ff, 0a" gives {0xFF, 0x0A}. TxPassword sends 32
-        /// bytes of each code, so each is expected to list 32 values.
+        /// bytes of each code, so a code that lists fewer values is sent with zeros after them.
         /// </summary>
         private byte[][] ReadPasswordFromFile()
         {
@@ -1067,7 +1083,7 @@ namespace MSPLoader
                         if (strPassWD.Length > 0)
                         {
                             string[] aValues = strPassWD.Split(new char[]{','} ,StringSplitOptions.RemoveEmptyEntries);
-                            aPasswd[i] = new byte[aValues.Length];
+                            aPasswd[i] = new byte[Math.Max(aValues.Length, 32)];
                             for (int j = 0; j < aValues.Length; j++)
                             {
                                 aPasswd[i][j] = Convert.ToByte(aValues[j].Trim(), 16);
@@ -1075,6 +1091,12 @@ namespace MSPLoader
                             }
                         }
                     }
+                }
+                else
+                {
+                    // No Code elements: one null entry, which TxPassword replaces with the 0xFF
+                    // default.
+                    aPasswd = new byte[1][];
                 }
             }
             catch (Exception)

@@ -62,7 +62,7 @@ namespace Tests
         {
             TMU71 control = new TMU71();
             control.Address = "7";
-            Assert.Equal("7", control.Address);
+            Assert.Equal("007", control.Address);
             control.Address = "255";
             control.Address = "0";
             control.Address = "256";
@@ -156,6 +156,30 @@ namespace Tests
                     Assert.Equal(expected[strName], seen[strName]);
                 }
                 Assert.Equal("001", c.Address);
+            }
+        }
+
+        [Fact]
+        public void PollingGoesOnPastEmptyRepliesAndEventsWithNoHandler()
+        {
+            // 010 and 030 answer with no data; 303 and 310 have no handler.
+            using (PumpBench bench = new PumpBench("010=", "030=", "303=000007", "309=000820", "310=000250"))
+            {
+                int nSpeed = 0;
+                ArrayList raised = new ArrayList();
+                TMU71 c = bench.Control;
+                c.OnRotationSpeedChange += delegate(float v) { nSpeed++; };
+                c.OnTurboPumpStationChange += delegate(bool v) { raised.Add("PumpStat"); };
+                c.OnTurboVentModeChange += delegate(int v) { raised.Add("VentMode"); };
+                c.RegisterParameterUpdate(TMU71.TurboCommands.PumpStat, 1);
+                c.RegisterParameterUpdate(TMU71.TurboCommands.VentMode, 1);
+                c.RegisterParameterUpdate(TMU71.TurboStatusRequests.ErrorCode, 1);
+                c.RegisterParameterUpdate(TMU71.TurboStatusRequests.MotorCurrent, 1);
+                c.RegisterParameterUpdate(TMU71.TurboStatusRequests.ActRotSpd, 1);
+                bench.Connect();
+
+                Assert.True(bench.WaitFor(() => nSpeed >= 2, 15));
+                Assert.Empty(raised);
             }
         }
 

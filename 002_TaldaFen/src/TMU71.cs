@@ -240,9 +240,9 @@ namespace TaldaFen
         private string m_sPortName = "";
         /// <summary>
         /// Registered parameters keyed by their parameter number, each holding the number, the owner
-        /// id and the address it is polled with.
+        /// id and the address it is polled with. Synchronized, so writes and Clone take its lock.
         /// </summary>
-        private System.Collections.Hashtable m_gHash = new Hashtable(5);
+        private System.Collections.Hashtable m_gHash = Hashtable.Synchronized(new Hashtable(5));
         /// <summary>
         /// Set by BreakPolling to end the current pass early; SendRequests clears it at the end of
         /// every pass, so the next pass runs in full.
@@ -262,7 +262,7 @@ namespace TaldaFen
 		/// <summary>
 		/// Accepts only text that parses to 1–255; other numbers are ignored without error and the
 		/// old address stays, while text that does not parse turns into a generic exception. The
-		/// string is stored as given, so "5" and "005" give different frames, and entries already
+		/// address is stored as three digits, so "5" and "005" both give "005", and entries already
 		/// registered keep the address they were registered with.
 		/// </summary>
 		public string Address
@@ -278,7 +278,7 @@ namespace TaldaFen
 					int addr = System.Convert.ToInt32(value);
 					if (addr > 0 && addr <= 255)
 					{
-						m_sAddress = value;
+						m_sAddress = PadString(System.Convert.ToString(addr), 3);
 					}
 				}
 				catch (Exception ex)
@@ -292,10 +292,10 @@ namespace TaldaFen
         /// <summary>
         /// Opens the port at 9600 baud, 8 data bits, no parity and one stop bit with RTS and DTR
         /// held low, empties both buffers, and only then starts the polling thread. Any failure,
-        /// such as a busy or missing port, is only written to the console, and if it happens before
-        /// the thread starts no polling runs.
+        /// such as a busy or missing port, is written to the console and returns false; then no
+        /// polling runs.
         /// </summary>
-        public void Connect(string strCommPort)
+        public bool Connect(string strCommPort)
         {
             try
             {
@@ -313,14 +313,15 @@ namespace TaldaFen
                 m_sPortName = strCommPort;
                 
                 // A new Thread is a foreground thread by default, so it keeps the process alive
-                // until Disconnect stops it.
+                // until Disconnect, or disposing the control, stops it.
                 m_nMainThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartThreadCall));
                 m_nMainThread.Start();
-
+                return true;
             }
             catch (Exception ex)
             {
                 HandleError(ex.ToString());
+                return false;
             }
         }
 
@@ -330,8 +331,9 @@ namespace TaldaFen
 
         /// <summary>
         /// Runs on the polling thread: one pass over the table, then a pause, until m_bPolling is
-        /// cleared. Any exception ends the loop and the finally block always closes the port, so
-        /// after an error polling does not resume until Connect is called again.
+        /// cleared. Any exception is written to the console, ends the loop, and the finally block
+        /// always closes the port, so after an error polling does not resume until Connect is
+        /// called again.
         /// </summary>
         public void StartThreadCall()
         {
@@ -349,8 +351,7 @@ namespace TaldaFen
             }
             catch (Exception ex)
             {
-                ex.ToString();
-                ex.ToString();
+                HandleError(ex.ToString());
             }
             finally
             {
@@ -382,21 +383,23 @@ namespace TaldaFen
         /// <summary>
         /// Copies the table into an array first, so the loop walks a fixed snapshot while Register
         /// or Unregister calls on other threads change the table during the slow serial exchanges.
+        /// The copy comes from a clone taken under the table's lock, so its count always fits.
         /// Each entry is read with its own stored address, and the reply goes to ProcessResponse
         /// with that same address, which decides how it is decoded.
         /// </summary>
         private void SendRequests()
         {
-            int nCount = m_gHash.Count;
+            Hashtable gHash = (Hashtable)m_gHash.Clone();
+            int nCount = gHash.Count;
             Parameter[] mParams = new Parameter[nCount];
 
-            if (m_gHash.Count > nCount)
+            if (gHash.Count > nCount)
             {
                 System.Windows.Forms.MessageBox.Show("Failed to read parameters due to bad list length");
                 return;
             }
 
-            m_gHash.Values.CopyTo(mParams, 0);
+            gHash.Values.CopyTo(mParams, 0);
             for (int i = 0; i < nCount; i++)
             {
                 if (m_bAbort)
@@ -409,7 +412,7 @@ namespace TaldaFen
                 {
                     string strParam = mParams[i].Number.ToString();
                     string strAddress = mParams[i].Address;
-                    // An empty reply from a timeout still reaches ProcessResponse; the status
+                    // An empty reply from a timeout still reaches ProcessResponse; the typed
                     // cases there skip empty strings.
                     ProcessResponse(mParams[i].Number, RequestParameter(strParam, strAddress), strAddress);
                 }
@@ -812,7 +815,8 @@ namespace TaldaFen
         /// Decodes a reply by its address: entries polled with the unit address go through the
         /// first switch, those polled with "999" through the second, and any other address is
         /// ignored. Typed events go through Invoke, so the control's handle must exist, and the
-        /// polling thread blocks until handlers finish.
+        /// polling thread blocks until handlers finish. An empty reply from a timeout raises no
+        /// typed event, and an event with no handler is skipped.
         /// </summary>
         public void ProcessResponse(int nParameter, string strValue, string strAddress)
         {
@@ -820,118 +824,134 @@ namespace TaldaFen
             {
                 switch (nParameter)
                 {
-                    // Flags come through ConvertToBool, so anything but "111111", including an
-                    // empty timeout reply, is reported as false.
+                    // Flags come through ConvertToBool, so anything but "111111" is reported as
+                    // false; an empty timeout reply raises nothing.
                     case (int)TurboCommands.Standby:
-                        this.Invoke(OnTurboStandbyChange, new object[] { ConvertToBool(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboStandbyChange, new object[] { ConvertToBool(strValue) });
                         break;
 
                     case (int)TurboCommands.RUTime_ctr:
-                        this.Invoke(OnTurboRunUpMonitorChange, new object[] { ConvertToBool(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboRunUpMonitorChange, new object[] { ConvertToBool(strValue) });
                         break;
 
                     case (int)TurboCommands.PumpStat:
-                        this.Invoke(OnTurboPumpStationChange, new object[] { ConvertToBool(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboPumpStationChange, new object[] { ConvertToBool(strValue) });
                         break;
 
                     case (int)TurboCommands.VentEnbl:
-                        this.Invoke(OnTurboVentingEnabledChange, new object[] { ConvertToBool(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboVentingEnabledChange, new object[] { ConvertToBool(strValue) });
                         break;
 
                     // Mode values are parsed as plain integers, so "000002" gives 2.
                     case (int)TurboCommands.OpmodeRem:
-                        this.Invoke(OnTurboRemoteOpModeChange, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboRemoteOpModeChange, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboCommands.VentMode:
-                        this.Invoke(OnTurboVentModeChange, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboVentModeChange, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboCommands.ConfIO1:
-                        this.Invoke(OnTurboConfigIO1Change, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboConfigIO1Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboCommands.ConfIO2:
-                        this.Invoke(OnTurboConfigIO2Change, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboConfigIO2Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     // Status values are raised only when a reply arrived; an empty string from a
                     // timeout raises nothing.
                     case (int)TurboStatusRequests.EDUOverTemp:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnTurboEDUOverTempChange, new object[] { ConvertToBool(strValue) });
+                            InvokeEvent(OnTurboEDUOverTempChange, new object[] { ConvertToBool(strValue) });
                         break;
 
                     case (int)TurboStatusRequests.TurboOverTemp:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnTurboOverTemp, new object[] { ConvertToBool(strValue) });
+                            InvokeEvent(OnTurboOverTemp, new object[] { ConvertToBool(strValue) });
                         break;
 
                     case (int)TurboStatusRequests.ActRotSpd:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnRotationSpeedChange, new object[] { System.Convert.ToSingle(strValue) });
+                            InvokeEvent(OnRotationSpeedChange, new object[] { System.Convert.ToSingle(strValue) });
                         break;
                     // Current and voltage arrive in hundredths: "000250" becomes 2.5.
                     case (int)TurboStatusRequests.MotorCurrent:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnMotorCurrentChange, new object[] { System.Convert.ToSingle(strValue) / 100});
+                            InvokeEvent(OnMotorCurrentChange, new object[] { System.Convert.ToSingle(strValue) / 100});
                         break;
 
                     // Hours and power are parsed as floats and truncated to int, so "000123" gives
                     // 123.
                     case (int)TurboStatusRequests.OperatingHours:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnOperationalHoursChange, new object[] { (int)System.Convert.ToSingle(strValue) });
+                            InvokeEvent(OnOperationalHoursChange, new object[] { (int)System.Convert.ToSingle(strValue) });
                         break;
 
                     case (int)TurboStatusRequests.MotorVoltage:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnMotorVoltageChange, new object[] { System.Convert.ToSingle(strValue) / 100 });
+                            InvokeEvent(OnMotorVoltageChange, new object[] { System.Convert.ToSingle(strValue) / 100 });
                         break;
 
                     case (int)TurboStatusRequests.MotorPower:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnMotorPowerChange, new object[] { (int)System.Convert.ToSingle(strValue) });
+                            InvokeEvent(OnMotorPowerChange, new object[] { (int)System.Convert.ToSingle(strValue) });
                         break;
 
                     case (int)TurboStatusRequests.FinalRotSpeed:
                         if (strValue.CompareTo("") != 0)
-                            this.Invoke(OnFinalRotationSpeedChange, new object[] { System.Convert.ToInt32(strValue) });
+                            InvokeEvent(OnFinalRotationSpeedChange, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboParameters.TMPRUTime:
-                        this.Invoke(OnTurboMaximumRunupTimeChange, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboMaximumRunupTimeChange, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboParameters.SwitchPnt:
-                        this.Invoke(OnTurboRotationSpeedSP_Change, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboRotationSpeedSP_Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     // Integer division by 100: "005000" gives 50, while any value below 100 gives
                     // 0.
                     case (int)TurboParameters.Stbyrotset:
-                        this.Invoke(OnTurboStandbyRotationSpeedSet_Change, new object[] { System.Convert.ToInt32(strValue) / 100 });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboStandbyRotationSpeedSet_Change, new object[] { System.Convert.ToInt32(strValue) / 100 });
                         break;
 
                     case (int)TurboParameters.Vent_frequ:
-                        this.Invoke(OnTurboVentFrequency_Change, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboVentFrequency_Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
                     case (int)TurboParameters.Vent_time:
-                        this.Invoke(OnTurboVentTime_Change, new object[] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") != 0)
+                            InvokeEvent(OnTurboVentTime_Change, new object[] { System.Convert.ToInt32(strValue) });
                         break;
 
 					// Raises the event, then stores the reply as the new three-digit unit address,
 					// which every later frame and reply check uses: "000001" becomes "001".
 					case (int)TurboParameters.Address:
-						this.Invoke(OnTurboAddress_Change, new object [] { System.Convert.ToInt32(strValue) });
+                        if (strValue.CompareTo("") == 0)
+                            break;
+						InvokeEvent(OnTurboAddress_Change, new object [] { System.Convert.ToInt32(strValue) });
                         m_sAddress = PadString(System.Convert.ToString(System.Convert.ToInt32(strValue)), 3);
 						break;
 
                     // Any other number, such as ErrorCode, goes to OnTurboParamChanged as raw
-                    // text, called on the polling thread.
+                    // text, called on the polling thread when it has a handler.
                     default:
-                        OnTurboParamChanged(nParameter.ToString(), strValue);
+                        if (OnTurboParamChanged != null)
+                            OnTurboParamChanged(nParameter.ToString(), strValue);
                         break;
                 }
             }
@@ -949,19 +969,20 @@ namespace TaldaFen
                         case (int)CYMENEXExtendedParam.BaratronPressure:
                             // Pressure arrives in thousandths: "001500" becomes 1.5.
                             float value = System.Convert.ToSingle(strValue) / 1000;
-                            this.Invoke(OnMKSEXT_BaratronPressureChange, new object[] { value });
+                            InvokeEvent(OnMKSEXT_BaratronPressureChange, new object[] { value });
                             break;
 
                         case (int)CYMENEXExtendedParam.ChamberTemp:
-                            this.Invoke(OnMKSEXT_ChamberTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
+                            InvokeEvent(OnMKSEXT_ChamberTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
                             break;
 
                         case (int)CYMENEXExtendedParam.InletTemp:
-                            this.Invoke(OnMKSEXT_InletTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
+                            InvokeEvent(OnMKSEXT_InletTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
                             break;
 
                         default:
-                            OnTurboParamChanged(nParameter.ToString(), strValue);
+                            if (OnTurboParamChanged != null)
+                                OnTurboParamChanged(nParameter.ToString(), strValue);
                             break;
                     }
                 }
@@ -969,6 +990,18 @@ namespace TaldaFen
                 {
                     ex.ToString();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Raises a typed event on the UI thread; one with no handler is skipped, because Invoke
+        /// throws for a null delegate and that would end polling.
+        /// </summary>
+        private void InvokeEvent(Delegate gEvent, object[] aArgs)
+        {
+            if (gEvent != null)
+            {
+                this.Invoke(gEvent, aArgs);
             }
         }
 
@@ -1187,10 +1220,11 @@ namespace TaldaFen
         /// </summary>
         protected override void Dispose( bool disposing )
         {
-            // Only the designer container is released here; the polling thread and port are
-            // stopped through Disconnect.
+            // Disconnect stops the polling thread, whose finally block closes the port, so a form
+            // closed without calling it does not leave them running.
             if( disposing )
             {
+                Disconnect();
                 if(components != null)
                 {
                     components.Dispose();

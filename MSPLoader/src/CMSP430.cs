@@ -3,7 +3,7 @@
  * bslTxRx, which builds an address/length header and sends a one-byte sync, then comTxRx, which
  * frames the data with a checksum and reads the single reply. EnableBootloader must run first,
  * after Connect: it tries each access code until a version can be read, then either loads and
- * checks m_bPatch or sets the new-bootloader flag. That flag decides whether preparePatch sends
+ * checks m_abPatch or sets the new-bootloader flag. That flag decides whether preparePatch sends
  * BSL_LOADPC to 0x220 before each erase, program and read. The current access code, that flag and
  * the port are shared by every call. Firmware comes from a download file split into CSection
  * records and is written in 200-byte chunks. The configuration block lives in the 256 bytes read
@@ -69,7 +69,7 @@ namespace MSPLoader
         /// <summary>
         /// Access code sent by TxPassword; null makes TxPassword fall back to 32 bytes of 0xFF.
         /// </summary>
-        private byte[] m_nPassword;
+        private byte[] m_abPassword;
 
         public bool NewBSL
         {
@@ -84,7 +84,7 @@ namespace MSPLoader
         /// then sends BSL_LOADPC with that same address, and MassErase fills 0x220–0x31F with 0xFF
         /// afterwards.
         /// </summary>
-        private byte[] m_bPatch = new byte[]
+        private byte[] m_abPatch = new byte[]
     {
         0x31,0x40,0x1a,0x02,0x09,0x43,0xB0,0x12,0x2A,0x0E,0xB0,0x12,0xBA,0x0D,0x55,0x42, //00
         0x0B,0x02,0x75,0x90,0x12,0x00,0x1F,0x24,0xB0,0x12,0xBA,0x02,0x55,0x42,0x0B,0x02, //10
@@ -151,14 +151,12 @@ namespace MSPLoader
         /// </summary>
         public void ResetBoard()
         {
-            bool bDeAssert = false;
-            bool bAssert = true;
             if (sp != null && sp.IsOpen)
             {
-                sp.DtrEnable = bDeAssert;
-                sp.RtsEnable = bDeAssert;
+                sp.DtrEnable = false;
+                sp.RtsEnable = false;
                 this.Delay(250);
-                sp.DtrEnable = bAssert;
+                sp.DtrEnable = true;
                 this.Delay(10);
             }
         }
@@ -221,7 +219,7 @@ namespace MSPLoader
         {
             Console.WriteLine("Cmd is " + cmd);
             byte[] data = new byte[MAX_FRAME_SIZE];
-            int maxRx = 4; // max number of byte expect to be recvd.
+            int nBodyLength = 4; // the header alone, unless a payload follows
             int nCount = len; // the caller's bytes
             int nStart = 4; // where they start in data
 
@@ -238,13 +236,13 @@ namespace MSPLoader
                 }
                 if (len % 2 != 0) data[4 + len++] = 0xFF;
             }
-            // maxRx is really the body length passed to comTxRx: the 4 header bytes plus the
-            // payload for commands that carry one, e.g. 32 + 4 = 36 for a password. Other commands
-            // send only the header, so their len may exceed a byte, as 0xA506 does for mass erase.
+            // The body passed to comTxRx is the 4 header bytes plus the payload for commands
+            // that carry one, e.g. 32 + 4 = 36 for a password. Other commands send only the
+            // header, so their len may exceed a byte, as 0xA506 does for mass erase.
             // Convert.ToByte throws above 255, which caps a write at 251 bytes.
             if (cmd == BSL_RXBLK || cmd == BSL_TXPWORD)
             {
-                maxRx = len + 4;
+                nBodyLength = len + 4;
             }
             data[0] = Convert.ToByte(addr & 0xFF);
             data[1] = Convert.ToByte(addr >> 8 & 0xFF);
@@ -258,7 +256,7 @@ namespace MSPLoader
             }
             // The frame is sent even when the sync gets no ack after five tries.
             SendHandShake();
-            return comTxRx(cmd, data, ref blkin, Convert.ToByte(maxRx));
+            return comTxRx(cmd, data, ref blkin, Convert.ToByte(nBodyLength));
         }
         public void Clear()
         {
@@ -356,15 +354,15 @@ namespace MSPLoader
         public void TxPassword()
         {
             byte[] temp = null;
-            if (m_nPassword == null)
+            if (m_abPassword == null)
             {
-                m_nPassword = new byte[32];
+                m_abPassword = new byte[32];
                 for (int i = 0; i < 32; i++)
                 {
-                    m_nPassword[i] = 0xFF;
+                    m_abPassword[i] = 0xFF;
                 }
             }
-            bslTxRx(BSL_TXPWORD, 0xFFE0, 32, m_nPassword, ref temp);
+            bslTxRx(BSL_TXPWORD, 0xFFE0, 32, m_abPassword, ref temp);
         }
 
         /// <summary>
@@ -374,17 +372,16 @@ namespace MSPLoader
         public bool SendHandShake()
         {
 
-            byte[] resp = new byte[1];
-            byte val = DATA_FRAME;
+            byte[] sync = new byte[1];
             bool bSuccess = false;
-            resp[0] = val;
+            sync[0] = DATA_FRAME;
             int i = 0;
 
             sp.DiscardOutBuffer();
             sp.DiscardInBuffer();
             while ((bSuccess == false) && i++ < 5)
             {
-                sp.Write(resp, 0, 1);
+                sp.Write(sync, 0, 1);
                 Delay(100);
                 byte header = GetHeader();
                 if (header == DATA_ACK)
@@ -398,7 +395,7 @@ namespace MSPLoader
         }
 
         /// <summary>
-        /// For an old bootloader: unlock, send BSL_LOADPC to 0xC22, unlock again, write m_bPatch to
+        /// For an old bootloader: unlock, send BSL_LOADPC to 0xC22, unlock again, write m_abPatch to
         /// 0x220, wait, then read back the same number of bytes. Returns false if the read returns
         /// nothing or any byte differs.
         /// </summary>
@@ -410,15 +407,15 @@ namespace MSPLoader
                 this.TxPassword();
                 bslTxRx(BSL_LOADPC, 0xC22, 0, null, ref temp1);
                 this.TxPassword();
-                bslTxRx(BSL_RXBLK, 0x220, m_bPatch.Length, m_bPatch, ref temp1);
+                bslTxRx(BSL_RXBLK, 0x220, m_abPatch.Length, m_abPatch, ref temp1);
                 Delay(100);
-                bslTxRx(BSL_TXBLK, 0x220, m_bPatch.Length, null, ref temp1);
+                bslTxRx(BSL_TXBLK, 0x220, m_abPatch.Length, null, ref temp1);
 
-                for (int i = 0; i < m_bPatch.Length; i++)
+                for (int i = 0; i < m_abPatch.Length; i++)
                 {
                     if (temp1 != null)
                     {
-                        if (m_bPatch[i] != temp1[i])
+                        if (m_abPatch[i] != temp1[i])
                         {
                             return false;
                         }
@@ -465,23 +462,20 @@ namespace MSPLoader
         }
 
         /// <summary>
-        /// Toggles RTS several times with DTR high, then drops both lines. Unlike ResetBoard, here
-        /// bAssert is false and bDeAssert is true. After that it unlocks and picks the patch path
-        /// from the version string.
+        /// Toggles RTS several times with DTR high, then drops both lines. After that it unlocks
+        /// and picks the patch path from the version string.
         /// </summary>
         public string EnableBootloader()
         {
-            bool bAssert = false;
-            bool bDeAssert = true;
             if (sp != null && sp.IsOpen)
             {
-                sp.DtrEnable = bDeAssert;
-                sp.RtsEnable = bAssert;
-                sp.RtsEnable = bDeAssert;
-                sp.RtsEnable = bAssert;
-                sp.RtsEnable = bDeAssert;
-                sp.DtrEnable = bAssert;
-                sp.RtsEnable = bAssert;
+                sp.DtrEnable = true;
+                sp.RtsEnable = false;
+                sp.RtsEnable = true;
+                sp.RtsEnable = false;
+                sp.RtsEnable = true;
+                sp.DtrEnable = false;
+                sp.RtsEnable = false;
             }
             string bootVer = FindPassword();
             //Depending on the bootlOader version apply the boOt load patch or set a flag that
@@ -507,7 +501,7 @@ namespace MSPLoader
 
         /// <summary>
         /// Tries each code from the settings file in order and stops at the first one for which a
-        /// version can be read. That code stays in m_nPassword for later TxPassword calls; "" means
+        /// version can be read. That code stays in m_abPassword for later TxPassword calls; "" means
         /// no code worked.
         /// </summary>
         public string FindPassword()
@@ -515,7 +509,7 @@ namespace MSPLoader
             byte[][] aPasswds =  ReadPasswordFromFile();
             for (int i = 0; i < aPasswds.Length; i++)
             {
-                m_nPassword = aPasswds[i];
+                m_abPassword = aPasswds[i];
                 TxPassword();
                 string strRet = GetBootloaderVersion();
                 if (strRet.CompareTo("") != 0) return strRet;
@@ -830,7 +824,7 @@ namespace MSPLoader
                 Delay(50);
             }
             // Later TxPassword calls send the 32-byte 0xFF default.
-            m_nPassword = null;
+            m_abPassword = null;
         }
         /// <summary>
         /// Erases at 0x1000 and at 0x1080 with 0xA502 in the length field, twelve times each.
@@ -928,7 +922,7 @@ namespace MSPLoader
 
         /// <summary>
         /// For an old bootloader, sends BSL_LOADPC with address 0x220, where ApplyPatch placed
-        /// m_bPatch, before the following command. Returns 0 with no traffic for the new one.
+        /// m_abPatch, before the following command. Returns 0 with no traffic for the new one.
         /// </summary>
         private int preparePatch()
         {

@@ -182,9 +182,7 @@ namespace MSPLoader
             string strData = "";
             if (abData != null && abData.Length == 2)
             {
-                byte b1 = abData[1];
-                byte b2 = abData[0];
-                strData = Convert.ToString(b2, 16) + "." + Convert.ToString(b1, 16);
+                strData = Convert.ToString(abData[0], 16) + "." + Convert.ToString(abData[1], 16);
             }
             return strData;
 
@@ -202,9 +200,7 @@ namespace MSPLoader
             string strData = "";
             if (abData != null && abData.Length == 2)
             {
-                byte b1 = abData[1];
-                byte b2 = abData[0];
-                strData = Convert.ToString(b2, 16).ToUpper() + Convert.ToString(b1, 16);
+                strData = Convert.ToString(abData[0], 16).ToUpper() + Convert.ToString(abData[1], 16);
             }
             return strData;
 
@@ -287,7 +283,7 @@ namespace MSPLoader
             
             Array.Copy(dataOut, outbuf, length);
             
-            outbuf1[0] = Convert.ToByte(Convert.ToByte(DATA_FRAME) | Convert.ToByte(seqNo));
+            outbuf1[0] = Convert.ToByte(DATA_FRAME | seqNo);
             outbuf1[1] = cmd;
             outbuf1[2] = length;
             outbuf1[3] = length;
@@ -628,8 +624,7 @@ namespace MSPLoader
         {
             int nMajor = 0;
             int nMinor = 0;
-            byte[] abData = null;
-            abData = ReadInfoMemoryAsByte();
+            byte[] abData = ReadInfoMemoryAsByte();
             if (abData != null)
             {
 
@@ -694,8 +689,7 @@ namespace MSPLoader
                         // Empty lines are dropped, so blank lines between records do not create
                         // sections.
                         string[] barrRecord = strData.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                        CSection[] aSections = GetSections(barrRecord);
-                        return aSections;
+                        return GetSections(barrRecord);
                     }
                     else
                     {
@@ -725,7 +719,6 @@ namespace MSPLoader
             {
                 byte[] temp = null;
                 byte[] actData = mSection.m_gData;
-                int iAddr = mSection.m_nAddress;
                 int size = actData.Length;
                 int iIndex = 0;
                 int iReqSize = 200;
@@ -956,15 +949,14 @@ namespace MSPLoader
         /// </summary>
         public DataStore ReadInfoMemory()
         {
-            DataStore[] ds = new DataStore[1];
-            ds[0] = new DataStore();
+            DataStore ds = new DataStore();
 
             byte[] abData = this.ReadInfoMemoryAsByte();
             if (abData != null)
             {
                 // One extra byte holds the marker; for the half at 0x80 the struct size plus one
                 // must fit in 128 bytes.
-                byte[] data = new byte[Marshal.SizeOf(ds[0]) + 1];
+                byte[] data = new byte[Marshal.SizeOf(ds) + 1];
                 if (abData[0] == 0xA5)
                 {
                     Array.Copy(abData, data, data.Length);
@@ -979,7 +971,7 @@ namespace MSPLoader
                 gHandle.Free();
                 return dsTemp;
             }
-            return ds[0];
+            return ds;
         }
 
         /// <summary>

@@ -268,41 +268,41 @@ namespace MSPLoader
         {
             int ret = 0;
             int iChkSum = 0;
-            byte[] outbuf1 = new byte[MAX_FRAME_SIZE];
-            byte[] outbuf;
+            byte[] frame = new byte[MAX_FRAME_SIZE];
+            byte[] body;
             
             // Keeps the body length even, because calcCheckSum works on 16-bit words.
             if ((length % 2) != 0)
             {
-                outbuf = new byte[length + 1];
-                outbuf[length] = 0xff;
+                body = new byte[length + 1];
+                body[length] = 0xff;
                 length++;
             }
             else
-                outbuf = new byte[length];
+                body = new byte[length];
             
-            Array.Copy(dataOut, outbuf, length);
+            Array.Copy(dataOut, body, length);
             
-            outbuf1[0] = Convert.ToByte(DATA_FRAME | seqNo);
-            outbuf1[1] = cmd;
-            outbuf1[2] = length;
-            outbuf1[3] = length;
+            frame[0] = Convert.ToByte(DATA_FRAME | seqNo);
+            frame[1] = cmd;
+            frame[2] = length;
+            frame[3] = length;
             
             reqNo = (seqNo + 1) % MAX_FRAME_COUNT;
-            Array.Copy(outbuf, 0, outbuf1, 0x04, length);
+            Array.Copy(body, 0, frame, 0x04, length);
             
             // The checksum covers the 4 frame header bytes and the body, i.e. length + 4 bytes.
-            iChkSum = calcCheckSum(outbuf1, length + 4);
+            iChkSum = calcCheckSum(frame, length + 4);
 
-            outbuf1[length + 4] = Convert.ToByte(iChkSum & 0xff);
-            outbuf1[length + 5] = Convert.ToByte(iChkSum >> 8 & 0xFF);
+            frame[length + 4] = Convert.ToByte(iChkSum & 0xff);
+            frame[length + 5] = Convert.ToByte(iChkSum >> 8 & 0xFF);
             
             // Clears stale bytes so that the header read after the delay belongs to this frame's
             // reply.
             sp.DiscardOutBuffer();
             sp.DiscardInBuffer();
 
-            sp.Write(outbuf1, 0, length + 6);
+            sp.Write(frame, 0, length + 6);
             Delay(100);
 
             byte header = GetHeader();

@@ -266,7 +266,7 @@ namespace MSPLoader
         /// </summary>
         private int comTxRx(byte cmd, byte[] dataOut, ref byte[] dataIn, Byte length)
         {
-            int ret = 0;
+            int ret = ERR_NONE;
             int iChkSum = 0;
             byte[] frame = new byte[MAX_FRAME_SIZE];
             byte[] body;
@@ -731,14 +731,14 @@ namespace MSPLoader
                     // Program and verify are separate programBlk calls, so each chunk is read back
                     // right after it is written.
                     int iRet = programBlk(mSection.m_nAddress + iIndex, len, ACTION_PROGRAM, buf, ref temp);
-                    if (iRet != 0)
+                    if (iRet != ERR_NONE)
                     {
                         Console.Out.WriteLine("Error programming block - " + iRet);
                     }
                     Delay(100);
 
                     iRet = programBlk(mSection.m_nAddress + iIndex, len, ACTION_VERIFY, buf, ref temp);
-                    if (iRet != 0)
+                    if (iRet != ERR_NONE)
                     {
                         Console.Out.WriteLine("Error verifying block - " + iRet);
                     }
@@ -787,12 +787,12 @@ namespace MSPLoader
         private void EraseSegment(int nAddress)
         {
             byte[] b = null;
-            int ret = 0;
+            int ret = ERR_NONE;
             for (int i = 0; i < 12; i++)
             {
                 ret = bslTxRx(BSL_ERASE, nAddress, 0x100, null, ref b);
             }
-            if (ret != 0)
+            if (ret != ERR_NONE)
             {
                 Console.Out.WriteLine("ERRROR");
             }
@@ -810,7 +810,7 @@ namespace MSPLoader
             {
                 this.preparePatch();
                 int ret = bslTxRx(BSL_ERASE, 0x1100, 0xA504, null, ref b);
-                if (ret != 0)
+                if (ret != ERR_NONE)
                 {
                     Console.WriteLine("Error : "+ret);
                 }
@@ -828,12 +828,12 @@ namespace MSPLoader
             for (int i = 0; i < 12; i++)
             {
                 int ret = bslTxRx(BSL_ERASE, 0x1000, 0xA502, null, ref b);
-                if (ret != 0)
+                if (ret != ERR_NONE)
                 {
                     Console.WriteLine("Error Information Memory : " + ret);
                 }
                 ret = bslTxRx(BSL_ERASE, 0x1080, 0xA502, null, ref b);
-                if (ret != 0)
+                if (ret != ERR_NONE)
                 {
                     Console.WriteLine("Error Information Memory : " + ret);
                 }
@@ -846,7 +846,7 @@ namespace MSPLoader
         /// </summary>
         public int verifyBlk(int addr, int len, int action, byte[] blkout, ref byte[] blkin)
         {
-            int ret = 0;
+            int ret = ERR_NONE;
             int i = 0;
             // & binds tighter than |, so this is (action & 2) | (action & 4).
             if ((action & ACTION_VERIFY | action & ACTION_ERASE_CHECK) != 0)
@@ -895,21 +895,21 @@ namespace MSPLoader
         /// </summary>
         private int programBlk(int addr, int len, int action, byte[] blkout, ref byte[] blkin)
         {
-            int ret = 0;
+            int ret = ERR_NONE;
             if ((action & ACTION_PASSWD) != 0)
             {
                 return bslTxRx(BSL_TXPWORD, addr, len, blkout, ref blkin);
             }
-            if ((ret = verifyBlk(addr, len, (action & ACTION_ERASE_CHECK), blkout, ref blkin)) != 0)
+            if ((ret = verifyBlk(addr, len, (action & ACTION_ERASE_CHECK), blkout, ref blkin)) != ERR_NONE)
             {
                 return ret;
             }
             if ((action & ACTION_PROGRAM) != 0)
             {
-                if ((ret = preparePatch()) != 0) return ret;
-                if ((ret = bslTxRx(BSL_RXBLK, addr, len, blkout, ref blkin)) != 0) return ret;
+                if ((ret = preparePatch()) != ERR_NONE) return ret;
+                if ((ret = bslTxRx(BSL_RXBLK, addr, len, blkout, ref blkin)) != ERR_NONE) return ret;
             }
-            if ((ret = verifyBlk(addr, len, (action & ACTION_VERIFY), blkout, ref blkin)) != 0) return ret;
+            if ((ret = verifyBlk(addr, len, (action & ACTION_VERIFY), blkout, ref blkin)) != ERR_NONE) return ret;
             return ret;
         }
 
@@ -919,7 +919,7 @@ namespace MSPLoader
         /// </summary>
         private int preparePatch()
         {
-            int ret = 0;
+            int ret = ERR_NONE;
             byte[] blkin = null;
 
             if (!m_bNewBSL)
@@ -1028,14 +1028,14 @@ namespace MSPLoader
           
             // The half at 0x1080 is written before the one at 0x1000.
             int iRet = programBlk(0x1080, temp1.Length, ACTION_PROGRAM, temp1, ref b);
-            if (iRet != 0)
+            if (iRet != ERR_NONE)
             {
                 Console.Out.WriteLine("Error programming Segment A - " + iRet);
             }
             Delay(100);
 
             iRet = programBlk(0x1000, temp0.Length, ACTION_PROGRAM, temp0, ref b);
-            if (iRet != 0)
+            if (iRet != ERR_NONE)
             {
                 Console.Out.WriteLine("Error programming SegmentB - " + iRet);
             }

@@ -568,14 +568,13 @@ namespace TaldaFen
                 // rate.
                 Thread.Sleep(250);
 
-                string strAddress = address; // 6 chars
                 string strLength = "00"; // 2 chars no data sent
                 string strData = "02=?";  // 4 chars
                 string strCheckSum = "";  // 3 chars
                 string strRecData = "";
 
                 StringBuilder sBuilder = new StringBuilder();
-                sBuilder.Append(strAddress);
+                sBuilder.Append(address);
                 sBuilder.Append(strLength);
                 sBuilder.Append(PadString(ParamNumber, 3));
                 sBuilder.Append(strData);
@@ -608,7 +607,7 @@ namespace TaldaFen
 
                     // Replies carrying the unit address count only with command "10"; the
                     // comparison uses the current m_sAddress, not the address argument.
-                    if (strAddressFound.CompareTo(System.Convert.ToString(m_sAddress)) == 0
+                    if (strAddressFound.CompareTo(m_sAddress) == 0
                         && strParameterCommand.CompareTo("10") == 0)
                     {
                         int nLength = System.Convert.ToInt32(strRecData.Substring(8, 2));
@@ -646,7 +645,6 @@ namespace TaldaFen
                 // Create thread lock
                 ThreadLockHelper.GetInstance().CreateLock();
 
-                string strAddress = m_sAddress; // 6 bytes
                 string strCommand = "10"; // 2 bytes
                 string strLength = System.Convert.ToString(Size); // 2 bytes
                 int i = 0;
@@ -661,7 +659,7 @@ namespace TaldaFen
                 }
 
                 StringBuilder sBuilder = new StringBuilder();
-                sBuilder.Append(strAddress);
+                sBuilder.Append(m_sAddress);
                 sBuilder.Append(strCommand);
                 sBuilder.Append(ParamNumber);
                 sBuilder.Append(strLength);
@@ -786,7 +784,7 @@ namespace TaldaFen
                             string a = new string(cData);
                             // Only the text up to the first CR is kept; anything received after it
                             // is dropped.
-                            if (a.Contains("\r") == true)
+                            if (a.Contains("\r"))
                             {
                                 int nCount = a.IndexOf('\r');
                                 while (nCount != -1)
@@ -973,11 +971,11 @@ namespace TaldaFen
                             break;
 
                         case (int)CYMENEXExtendedParam.ChamberTemp:
-                            InvokeEvent(OnMKSEXT_ChamberTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
+                            InvokeEvent(OnMKSEXT_ChamberTempChange, new object[] { System.Convert.ToInt32(strValue) });
                             break;
 
                         case (int)CYMENEXExtendedParam.InletTemp:
-                            InvokeEvent(OnMKSEXT_InletTempChange, new object[] { (int)System.Convert.ToInt32(strValue) });
+                            InvokeEvent(OnMKSEXT_InletTempChange, new object[] { System.Convert.ToInt32(strValue) });
                             break;
 
                         default:
@@ -1011,7 +1009,7 @@ namespace TaldaFen
         /// </summary>
         public static bool ConvertToBool(string strData)
         {
-            return (strData.CompareTo("111111") == 0 ? true : false);
+            return strData.CompareTo("111111") == 0;
         }
 
         /// <summary>

@@ -230,7 +230,7 @@ namespace TaldaFen
         /// Loop condition for the polling thread; Connect sets it and Disconnect clears it.
         /// </summary>
         private bool m_bPolling = true;
-        private System.Threading.Thread m_nMainThread;
+        private System.Threading.Thread m_gPollingThread;
         /// <summary>
         /// Pause in milliseconds after each full pass; each request also sleeps 250 ms, so a pass
         /// over four entries takes at least about 1.1 s.
@@ -314,8 +314,8 @@ namespace TaldaFen
                 
                 // A new Thread is a foreground thread by default, so it keeps the process alive
                 // until Disconnect, or disposing the control, stops it.
-                m_nMainThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartThreadCall));
-                m_nMainThread.Start();
+                m_gPollingThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartThreadCall));
+                m_gPollingThread.Start();
                 return true;
             }
             catch (Exception ex)
@@ -369,15 +369,15 @@ namespace TaldaFen
             m_bPolling = false;
             m_gHash.Clear();
             
-            if (m_nMainThread != null)
+            if (m_gPollingThread != null)
             {
-                if (m_nMainThread.IsAlive)
+                if (m_gPollingThread.IsAlive)
                 {
-                    m_nMainThread.Abort();
+                    m_gPollingThread.Abort();
                 }
-                m_nMainThread.Join(5000);
+                m_gPollingThread.Join(5000);
             }
-            m_nMainThread = null;
+            m_gPollingThread = null;
         }
 
         /// <summary>
@@ -781,21 +781,21 @@ namespace TaldaFen
                             nOffset += readBytes;
 
                             // check if end of command received
-                            string a = new string(cData);
+                            string strReceived = new string(cData);
                             // Only the text up to the first CR is kept; anything received after it
                             // is dropped.
-                            if (a.Contains("\r"))
+                            if (strReceived.Contains("\r"))
                             {
-                                int nCount = a.IndexOf('\r');
+                                int nCount = strReceived.IndexOf('\r');
                                 while (nCount != -1)
                                 {
                                     nCount++;
-                                    if (nCount < a.Length)
-                                        nCount = a.IndexOf('\r', nCount, a.Length - nCount);
+                                    if (nCount < strReceived.Length)
+                                        nCount = strReceived.IndexOf('\r', nCount, strReceived.Length - nCount);
                                 }
 
-                                int nLen = a.IndexOf('\r');
-                                strData = a.Substring(0, nLen);
+                                int nLen = strReceived.IndexOf('\r');
+                                strData = strReceived.Substring(0, nLen);
                                 bHasData = true;
                             }
                         }

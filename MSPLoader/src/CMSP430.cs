@@ -868,7 +868,7 @@ namespace MSPLoader
                     // When both bits are set, only the verify comparison runs.
                     if ((action & ACTION_VERIFY) != 0)
                     {
-                        if (blkin == null || blkin[i] != blkout[i])
+                        if (blkin[i] != blkout[i])
                         {
                             Console.Out.WriteLine("Verification failed at " + (addr + i));
                             return ERR_VERIFY_FAILED;

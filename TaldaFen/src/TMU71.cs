@@ -393,12 +393,6 @@ namespace TaldaFen
             int nCount = gHash.Count;
             Parameter[] mParams = new Parameter[nCount];
 
-            if (gHash.Count > nCount)
-            {
-                System.Windows.Forms.MessageBox.Show("Failed to read parameters due to bad list length");
-                return;
-            }
-
             gHash.Values.CopyTo(mParams, 0);
             for (int i = 0; i < nCount; i++)
             {
